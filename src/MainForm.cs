@@ -190,6 +190,11 @@ namespace telmeren.Synebex.WeightScaleScope
             this.ClearGraph();
         }
 
+        private void saveGraph_Click(object sender, EventArgs e)
+        {
+            this.graph.SaveAs();
+        }
+
         private void ClearGraph()
         {
             this.graph.GraphPane.CurveList.Clear();
