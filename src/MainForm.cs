@@ -186,7 +186,7 @@ namespace telmeren.Synebex.WeightScaleScope
             // measure_Tick writes to CurveList[0] and [1], which ClearGraph removes, so
             // acquisition must stop before the curves go.
             if (this.start.Text == "STOP")
-                this.start.PerformClick();
+                this.start_Click(sender, e);
             this.ClearGraph();
         }
 
@@ -199,6 +199,8 @@ namespace telmeren.Synebex.WeightScaleScope
         {
             this.graph.GraphPane.CurveList.Clear();
             this.graph.ZoomOutAll(this.graph.GraphPane);
+            // measure_Tick fixes the X and weight ranges; the next plot scales itself again.
+            this.graph.RestoreScale(this.graph.GraphPane);
             this.graph.Refresh();
             this.sw.Reset();
             this.chrono.Reset();
@@ -213,7 +215,7 @@ namespace telmeren.Synebex.WeightScaleScope
         {
             // Stops streaming if it is running, so the timer cannot add points while the burst
             // runs.
-            this.clearGraph.PerformClick();
+            this.clearGraph_Click(sender, e);
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             int num1 = (int)this.samples.Value;
@@ -229,7 +231,7 @@ namespace telmeren.Synebex.WeightScaleScope
             stopwatch.Stop();
             // 250 samples in 500 ms gives 250 / 500 * 1000 = 500 Hz.
             this.lblSampleRate.Text = "Refresh Rate: " + ((double)num1 / (double)stopwatch.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
-            this.clearGraph.PerformClick();
+            this.clearGraph_Click(sender, e);
             this.graph.GraphPane.AddCurve("BURST", numArray2, numArray1, Color.Green, SymbolType.None);
             this.graph.AxisChange();
             this.graph.Refresh();
@@ -388,6 +390,7 @@ namespace telmeren.Synebex.WeightScaleScope
             this.ws = this.config.WeightScale;
             this.chkAutoReset.Checked = this.config.WeightScaleAutoReset;
             this.txtConfigFile.Text = this.openFileDialog1.FileName;
+            this.lstLabjacks.SelectedIndexChanged -= this.lstLabjacks_SelectedIndexChanged;
             this.lstLabjacks.Text = this.ws.SerialNumber.ToString();
             this.channel.Value = (Decimal)this.ws.Channel;
             this.lstLabjacks.Enabled = false;

@@ -127,6 +127,27 @@ namespace telmeren.Synebex.WeightScaleScope.Tests
         }
 
         [Test]
+        public void BurstStopsStreamingAndReplacesThePreviousBurst()
+        {
+            using (MainForm form = Shown(new MainForm()))
+            {
+                Click(form, "start_Click");
+                Click(form, "measure_Tick");
+                Get<RadioButton>(form, "chkBurst").Checked = true;
+                Get<NumericUpDown>(form, "samples").Value = 20;
+                Click(form, "burst_Click");
+                Click(form, "burst_Click");
+
+                Assert.AreEqual("START", Get<Button>(form, "start").Text);
+                CurveList curves = Get<ZedGraphControl>(form, "graph").GraphPane.CurveList;
+                Assert.AreEqual(1, curves.Count);
+                Assert.AreEqual(20, curves[0].Points.Count);
+                Assert.LessOrEqual(Get<ZedGraphControl>(form, "graph").GraphPane.XAxis.Scale.Min, curves[0].Points[0].X);
+                Assert.AreEqual(1.0.ToString("F4"), Get<display>(form, "displayVoltage").Average);
+            }
+        }
+
+        [Test]
         public void RecordingWritesTimedVoltagesUntilAcquisitionStops()
         {
             using (MainForm form = Shown(new MainForm()))
