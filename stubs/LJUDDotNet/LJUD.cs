@@ -39,13 +39,15 @@ namespace LabJack.LabJackUD
             }
         }
 
-        // Each line split into serial, input or output name, and volts.
+        // A line's serial, input or output name, and volts.
+        static string[] Fields(string line)
+        {
+            return line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         static List<string[]> ReadUnits()
         {
-            return File.ReadAllLines(UnitsFile)
-                .Select(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
-                .Where(fields => fields.Length == 3)
-                .ToList();
+            return File.ReadAllLines(UnitsFile).Select(Fields).Where(fields => fields.Length == 3).ToList();
         }
 
         static string Serial(int handle)
@@ -82,7 +84,7 @@ namespace LabJack.LabJackUD
             string serial = Serial(handle);
             string output = "DAC" + channel;
             List<string> lines = File.ReadAllLines(UnitsFile)
-                .Where(line => !line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Take(2).SequenceEqual(new[] { serial, output }))
+                .Where(line => !Fields(line).Take(2).SequenceEqual(new[] { serial, output }))
                 .ToList();
             lines.Add(serial + " " + output + " " + value.ToString(CultureInfo.InvariantCulture));
             File.WriteAllLines(UnitsFile, lines);
