@@ -245,6 +245,9 @@ namespace telmeren.Synebex.WeightScaleScope
             {
                 try
                 {
+                    // Set first, so that after a failure the click in the catch takes the stop
+                    // path.
+                    start.Text = "STOP";
                     // The curve list is emptied first, so the two curves added below land at
                     // indexes 0 and 1.
                     ClearGraph();
@@ -268,7 +271,6 @@ namespace telmeren.Synebex.WeightScaleScope
                     start.PerformClick();
                     MessageBox.Show(ex.Message);
                 }
-                start.Text = "STOP";
             }
 
             else
@@ -312,7 +314,9 @@ namespace telmeren.Synebex.WeightScaleScope
         {
             // Yes sets the offset so the current average reads zero: average 0.5 V and Gain 20
             // give Offset -10, and 0.5 * 20 - 10 = 0.
-            if (MessageBox.Show("use moving average ?", "", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            // Before the first START there is no moving average, so Yes then tares from a fresh
+            // reading as No does.
+            if (MessageBox.Show("use moving average ?", "", MessageBoxButtons.YesNo) == DialogResult.Yes && this.MA != null)
                 this.ws.Offset = -this.MA.Average * this.ws.Gain;
             else
                 this.ws.ResetOffset();
@@ -373,6 +377,9 @@ namespace telmeren.Synebex.WeightScaleScope
         {
             // Whatever way the form is closed, a ShowDialog caller gets OK.
             this.DialogResult = DialogResult.OK;
+            // A recording still running is stopped, so its timer ends and its file is closed.
+            if (this.btnRecord.Text == "STOP")
+                this.button1_Click(sender, e);
         }
 
         private void lstLabjacks_SelectedIndexChanged(object sender, EventArgs e)
