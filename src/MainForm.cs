@@ -82,18 +82,18 @@ namespace telmeren.Synebex.WeightScaleScope
         private void ListConnectedLabjacks()
         {
             this.lstLabjacks.Items.Clear();
-            int[] numArray;
+            int[] serialNumbers;
             try
             {
-                numArray = LabjackU3.ListAll();
+                serialNumbers = LabjackU3.ListAll();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Could not find any labjack or Labjack driver is not installed correctly\r\n" + ex.Message);
                 return;
             }
-            foreach (int index in numArray)
-                this.lstLabjacks.Items.Add((object)index.ToString());
+            foreach (int serialNumber in serialNumbers)
+                this.lstLabjacks.Items.Add((object)serialNumber.ToString());
             if (this.lstLabjacks.Items.Count <= 0)
                 return;
             this.lstLabjacks.SelectedIndex = 0;
@@ -218,24 +218,24 @@ namespace telmeren.Synebex.WeightScaleScope
             this.clearGraph_Click(sender, e);
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
-            int num1 = (int)this.samples.Value;
-            double[] numArray1 = new double[num1];
-            double[] numArray2 = new double[num1];
-            double val1 = 0.0;
-            for (int index = 0; index < num1; ++index)
+            int sampleCount = (int)this.samples.Value;
+            double[] voltages = new double[sampleCount];
+            double[] times = new double[sampleCount];
+            double sum = 0.0;
+            for (int i = 0; i < sampleCount; ++i)
             {
-                numArray1[index] = this.ws.GetVoltage();
-                numArray2[index] = (double)stopwatch.ElapsedMilliseconds;
-                val1 += numArray1[index];
+                voltages[i] = this.ws.GetVoltage();
+                times[i] = (double)stopwatch.ElapsedMilliseconds;
+                sum += voltages[i];
             }
             stopwatch.Stop();
             // 250 samples in 500 ms gives 250 / 500 * 1000 = 500 Hz.
-            this.lblSampleRate.Text = "Refresh Rate: " + ((double)num1 / (double)stopwatch.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
+            this.lblSampleRate.Text = "Refresh Rate: " + ((double)sampleCount / (double)stopwatch.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
             this.clearGraph_Click(sender, e);
-            this.graph.GraphPane.AddCurve("BURST", numArray2, numArray1, Color.Green, SymbolType.None);
+            this.graph.GraphPane.AddCurve("BURST", times, voltages, Color.Green, SymbolType.None);
             this.graph.AxisChange();
             this.graph.Refresh();
-            this.displayVoltage.Average = (val1 / (double)num1).ToString("F4");
+            this.displayVoltage.Average = (sum / (double)sampleCount).ToString("F4");
             this.displayVoltage.Value = "";
         }
 
@@ -414,18 +414,18 @@ namespace telmeren.Synebex.WeightScaleScope
         private void Scope_Load(object sender, EventArgs e)
         {
             this.lstLabjacks.Items.Clear();
-            int[] numArray;
+            int[] serialNumbers;
             try
             {
-                numArray = LabjackU3.ListAll();
+                serialNumbers = LabjackU3.ListAll();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Could not find any labjack or Labjack driver is not installed correctly\r\n" + ex.Message);
                 return;
             }
-            foreach (int num in numArray)
-                this.lstLabjacks.Items.Add((object)num);
+            foreach (int serialNumber in serialNumbers)
+                this.lstLabjacks.Items.Add((object)serialNumber);
             if (this.lstLabjacks.Items.Count <= 0)
                 return;
             this.lstLabjacks.Text = this.lstLabjacks.Items[0].ToString();
