@@ -93,7 +93,7 @@ namespace telmeren.Synebex.WeightScaleScope
                 return;
             }
             foreach (int serialNumber in serialNumbers)
-                this.lstLabjacks.Items.Add((object)serialNumber.ToString());
+                this.lstLabjacks.Items.Add(serialNumber.ToString());
             if (this.lstLabjacks.Items.Count <= 0)
                 return;
             this.lstLabjacks.SelectedIndex = 0;
@@ -147,14 +147,14 @@ namespace telmeren.Synebex.WeightScaleScope
                 this.MA.AddValue(this.voltage);
                 // CurveList[0] is the raw curve and CurveList[1] the moving average, in the order
                 // start_Click adds them.
-                this.graph.GraphPane.CurveList[0].AddPoint((double)this.index, this.voltage);
-                this.graph.GraphPane.CurveList[1].AddPoint((double)this.index, this.MA.Average);
+                this.graph.GraphPane.CurveList[0].AddPoint(this.index, this.voltage);
+                this.graph.GraphPane.CurveList[1].AddPoint(this.index, this.MA.Average);
                 this.graph.GraphPane.AxisChange();
                 Scale scale = this.graph.GraphPane.XAxis.Scale;
                 // X runs from the first point still held in the rolling list to one past the
                 // newest, so once the list is full the view slides and shows only the last buffer
                 // samples.
-                scale.Max = (double)(this.index + 1);
+                scale.Max = this.index + 1;
                 scale.Min = this.graph.GraphPane.CurveList[0].Points[0].X;
                 // The weight axis mirrors the voltage axis through weight = voltage * Gain +
                 // Offset; with Gain 20 and Offset -1, a 0..2 V range shows -1..39 kg.
@@ -164,16 +164,13 @@ namespace telmeren.Synebex.WeightScaleScope
             }
             catch (Exception ex)
             {
-                TextBox txtLog = this.txtLog;
-                txtLog.Text = txtLog.Text + DateTime.Now.ToString("HH:mm:ss") + " - " + ex.Message + "\r\n";
+                this.txtLog.Text += DateTime.Now.ToString("HH:mm:ss") + " - " + ex.Message + "\r\n";
             }
-            int num = this.indexUpdate + 1;
-            this.indexUpdate = num;
             // Rate over the last frequencyUpdate ticks: 10 ticks in 250 ms gives 10 / 250 * 1000 =
             // 40 Hz.
-            if (num == this.frequencyUpdate)
+            if (++this.indexUpdate == this.frequencyUpdate)
             {
-                this.lblSampleRate.Text = "Refresh Rate: " + ((double)this.frequencyUpdate / (double)this.chrono.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
+                this.lblSampleRate.Text = "Refresh Rate: " + ((double)this.frequencyUpdate / this.chrono.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
                 this.chrono.Reset();
                 this.indexUpdate = 0;
                 this.chrono.Start();
@@ -225,17 +222,17 @@ namespace telmeren.Synebex.WeightScaleScope
             for (int i = 0; i < sampleCount; ++i)
             {
                 voltages[i] = this.ws.GetVoltage();
-                times[i] = (double)stopwatch.ElapsedMilliseconds;
+                times[i] = stopwatch.ElapsedMilliseconds;
                 sum += voltages[i];
             }
             stopwatch.Stop();
             // 250 samples in 500 ms gives 250 / 500 * 1000 = 500 Hz.
-            this.lblSampleRate.Text = "Refresh Rate: " + ((double)sampleCount / (double)stopwatch.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
+            this.lblSampleRate.Text = "Refresh Rate: " + ((double)sampleCount / stopwatch.ElapsedMilliseconds * 1000.0).ToString("F0") + "Hz";
             this.clearGraph_Click(sender, e);
             this.graph.GraphPane.AddCurve("BURST", times, voltages, Color.Green, SymbolType.None);
             this.graph.AxisChange();
             this.graph.Refresh();
-            this.displayVoltage.Average = (sum / (double)sampleCount).ToString("F4");
+            this.displayVoltage.Average = (sum / sampleCount).ToString("F4");
             this.displayVoltage.Value = "";
         }
 
@@ -399,7 +396,7 @@ namespace telmeren.Synebex.WeightScaleScope
             this.txtConfigFile.Text = this.openFileDialog1.FileName;
             this.lstLabjacks.SelectedIndexChanged -= this.lstLabjacks_SelectedIndexChanged;
             this.lstLabjacks.Text = this.ws.SerialNumber.ToString();
-            this.channel.Value = (Decimal)this.ws.Channel;
+            this.channel.Value = this.ws.Channel;
             this.lstLabjacks.Enabled = false;
             this.channel.Enabled = false;
             this.updateGainAndOffsetLabels();
@@ -425,7 +422,7 @@ namespace telmeren.Synebex.WeightScaleScope
                 return;
             }
             foreach (int serialNumber in serialNumbers)
-                this.lstLabjacks.Items.Add((object)serialNumber);
+                this.lstLabjacks.Items.Add(serialNumber);
             if (this.lstLabjacks.Items.Count <= 0)
                 return;
             this.lstLabjacks.Text = this.lstLabjacks.Items[0].ToString();
